@@ -1073,5 +1073,9 @@ namespace M2Launcher
         }
 
         private sealed class ServerItem { public string Name, Host; public bool Custom; public override string ToString() { return Name; } }
+
+        // WPF binds properties, not fields.
+        private sealed class NewsView { public string Title { get; set; } public string Date { get; set; } public string Summary { get; set; } }
+        private sealed class VersionView { public string Version { get; set; } public string Title { get; set; } public string Badge { get; set; } }
     }
 }
