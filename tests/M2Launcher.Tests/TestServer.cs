@@ -10,6 +10,9 @@ using System.Threading.Tasks;
 using M2Launcher.Core;
 using M2Pack;
 
+// Loc.English, Signature's keys and the game's logs are process-wide: the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace M2Launcher.Tests
 {
     /// <summary>
