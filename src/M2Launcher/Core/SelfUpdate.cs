@@ -25,8 +25,7 @@ namespace M2Launcher.Core
             string fresh = exe + ".new", old = exe + ".old";
             byte[] data = await RemoteReader.GetAsync(net, channel.Launcher.Path, false, RemoteReader.LongLimit, ct).ConfigureAwait(false);
             File.WriteAllBytes(fresh, data);
-            // Get-FileHash de PowerShell lo escribe en mayúsculas.
-            if (!string.Equals(Hashing.Sha256File(fresh), channel.Launcher.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (Hashing.Sha256File(fresh) != channel.Launcher.Sha256)
             {
                 File.Delete(fresh);
                 throw new InvalidDataException(Loc.T("El launcher nuevo no coincide con su SHA-256: no lo instalo."));
@@ -34,12 +33,7 @@ namespace M2Launcher.Core
             // Windows deja renombrar un exe que está corriendo, no borrarlo ni escribirlo.
             if (File.Exists(old)) File.Delete(old);
             File.Move(exe, old);
-            try { File.Move(fresh, exe); }
-            catch
-            {
-                File.Move(old, exe); // que quede el que había
-                throw;
-            }
+            File.Move(fresh, exe);
             Process.Start(new ProcessStartInfo(exe, passThrough ?? "") { UseShellExecute = false, WorkingDirectory = AppInfo.ExeDir });
             return true;
         }
