@@ -89,7 +89,6 @@ namespace M2Launcher.Tests
         {
             Manifest m = new Manifest { Version = version, Exe = exe };
             string tmp = Path.Combine(Path.GetTempPath(), "pub-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(tmp, new byte[0]);
             foreach (KeyValuePair<string, byte[]> f in files)
             {
                 File.WriteAllBytes(tmp, f.Value);
