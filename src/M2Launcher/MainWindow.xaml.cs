@@ -704,6 +704,9 @@ namespace M2Launcher
             // running.
             VerifyButton.IsEnabled = installed != null && (s == LauncherState.Ready || s == LauncherState.Offline || s == LauncherState.Error);
             UninstallButton.IsEnabled = s != LauncherState.Working && s != LauncherState.Playing;
+            // Saving the options rebuilds Net and Updater and runs a check, so it waits until the
+            // download or update ends.
+            SaveOptionsButton.IsEnabled = s != LauncherState.Working;
             UpdateVersionText();
         }
 

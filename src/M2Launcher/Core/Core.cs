@@ -622,10 +622,10 @@ namespace M2Launcher.Core
                 // Ya en la caché: si cuadra, no se vuelve a bajar ni a descomprimir nada.
                 byte[] plain = File.ReadAllBytes(final);
                 if (plain.Length == c.Size && Hashing.Sha256(plain) == c.Hash) return plain;
+                // What AlreadyHave counted for this chunk (ZSize for a cached file of the right
+                // length, else its .part) is taken back before the chunk is downloaded again.
+                if (counted) Interlocked.Add(ref received, -AlreadyHave(c));
                 File.Delete(final);          // corrupto o a medio escribir
-                // This chunk's ZSize was counted by AlreadyHave as complete, so it is taken back
-                // before the chunk is downloaded again.
-                if (counted) Interlocked.Add(ref received, -c.ZSize);
                 if (File.Exists(part)) File.Delete(part);
             }
             else if (!counted)
@@ -646,8 +646,9 @@ namespace M2Launcher.Core
                     if (have > c.ZSize)
                     {
                         // A .part larger than the expected compressed size cannot be resumed; its
-                        // bytes come off received before it is deleted.
-                        Interlocked.Add(ref received, -have);
+                        // bytes come off received before it is deleted, except for a leftover that
+                        // AlreadyHave counted as 0 (counted, first attempt).
+                        if (!counted || attempt > 0) Interlocked.Add(ref received, -have);
                         File.Delete(part);
                         have = 0;
                     }
