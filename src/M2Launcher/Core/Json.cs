@@ -39,6 +39,19 @@ namespace M2Launcher.Core
             return Get(doc, key, out v) && v is long ? (long)v : def;
         }
 
+        /// <summary>El valor de key en un objeto; null si doc no es objeto o no lo trae.</summary>
+        public static object Field(object doc, string key)
+        {
+            object v;
+            return Get(doc, key, out v) ? v : null;
+        }
+
+        /// <summary>v si es una lista; si no, una lista vacía.</summary>
+        public static List<object> List(object v)
+        {
+            return v as List<object> ?? new List<object>();
+        }
+
         private static bool Get(object doc, string key, out object v)
         {
             v = null;

@@ -19,7 +19,7 @@ namespace M2Launcher.Core
         public static Manifest FromJson(object doc)
         {
             Manifest m = new Manifest { Version = Json.Str(doc, "version", ""), Exe = Json.Str(doc, "exe", "") };
-            foreach (object f in List(doc, "files"))
+            foreach (object f in Json.List(Json.Field(doc, "files")))
             {
                 RemoteFile rf = new RemoteFile
                 {
@@ -27,9 +27,9 @@ namespace M2Launcher.Core
                     Size = Json.Long(f, "size", 0),
                     Sha256 = Json.Str(f, "sha256", "")
                 };
-                foreach (object c in List(f, "chunks"))
+                foreach (object c in Json.List(Json.Field(f, "chunks")))
                     rf.Chunks.Add(new RemoteChunk { Hash = Json.Str(c, "hash", ""), Size = Json.Long(c, "size", 0), ZSize = Json.Long(c, "zsize", 0) });
-                foreach (object p in List(f, "patches"))
+                foreach (object p in Json.List(Json.Field(f, "patches")))
                     rf.Patches.Add(new RemotePatch
                     {
                         From = Json.Str(p, "from", ""),
@@ -58,13 +58,6 @@ namespace M2Launcher.Core
                         { {"from", p.From}, {"fromVersion", p.FromVersion}, {"path", p.Path}, {"size", p.Size}, {"sha256", p.Sha256} }).ToList()},
                 }).ToList()},
             };
-        }
-
-        private static List<object> List(object doc, string key)
-        {
-            Dictionary<string, object> d = doc as Dictionary<string, object>;
-            object v;
-            return d != null && d.TryGetValue(key, out v) && v is List<object> ? (List<object>)v : new List<object>();
         }
     }
 

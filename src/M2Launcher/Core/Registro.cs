@@ -70,9 +70,8 @@ namespace M2Launcher.Core
                 // La respuesta se lee sea cual sea el código HTTP: las negativas también traen JSON.
                 reply = Parse(await resp.Content.ReadAsStringAsync().ConfigureAwait(false));
 
-            Dictionary<string, object> d = reply as Dictionary<string, object>;
-            object ok;
-            if (d == null || !d.TryGetValue("ok", out ok) || !(ok is bool))
+            object ok = Json.Field(reply, "ok");
+            if (!(ok is bool))
                 throw new InvalidDataException("respuesta de registro no válida");
             if ((bool)ok) return new RegistroResult { Ok = true };
             string code = Json.Str(reply, "error", null);

@@ -63,13 +63,13 @@ namespace M2Launcher.Core
                 News = Json.Str(doc, "news", null),
                 Signed = signed
             };
-            object g = Field(doc, "game");
+            object g = Json.Field(doc, "game");
             if (g != null)
                 c.Game = new ChannelGame { Version = Json.Str(g, "version", null), Manifest = Json.Str(g, "manifest", null), MinLauncher = Json.Str(g, "minLauncher", null) };
-            object l = Field(doc, "launcher");
+            object l = Json.Field(doc, "launcher");
             if (l != null)
                 c.Launcher = new ChannelLauncher { Version = Json.Str(l, "version", null), Path = Json.Str(l, "path", null), Sha256 = Json.Str(l, "sha256", null) };
-            foreach (object s in List(Field(doc, "servers")))
+            foreach (object s in Json.List(Json.Field(doc, "servers")))
                 c.Servers.Add(new ChannelServer { Name = Json.Str(s, "name", null), NameEn = Json.Str(s, "nameEn", null), Host = Json.Str(s, "host", null) });
             return c;
         }
@@ -88,7 +88,7 @@ namespace M2Launcher.Core
             List<ChangelogEntry> r = new List<ChangelogEntry>();
             if (string.IsNullOrWhiteSpace(channel.Changelog)) return r;
             byte[] raw = await GetAsync(net, channel.Changelog, false, ShortLimit, ct).ConfigureAwait(false);
-            foreach (object e in List(Json.Parse(Text(raw))))
+            foreach (object e in Json.List(Json.Parse(Text(raw))))
                 r.Add(new ChangelogEntry
                 {
                     Version = Json.Str(e, "version", ""),
@@ -104,7 +104,7 @@ namespace M2Launcher.Core
             List<NewsItem> r = new List<NewsItem>();
             if (string.IsNullOrWhiteSpace(channel.News)) return r;
             byte[] raw = await GetAsync(net, channel.News, false, ShortLimit, ct).ConfigureAwait(false);
-            foreach (object n in List(Json.Parse(Text(raw))))
+            foreach (object n in Json.List(Json.Parse(Text(raw))))
                 r.Add(new NewsItem { Title = Pick(n, "title", english), Date = Json.Str(n, "date", ""), Body = Pick(n, "body", english) });
             return r;
         }
@@ -152,18 +152,6 @@ namespace M2Launcher.Core
         {
             string en = english ? Json.Str(doc, key + "En", null) : null;
             return !string.IsNullOrWhiteSpace(en) ? en : Json.Str(doc, key, "");
-        }
-
-        private static object Field(object doc, string key)
-        {
-            Dictionary<string, object> d = doc as Dictionary<string, object>;
-            object v;
-            return d != null && d.TryGetValue(key, out v) ? v : null;
-        }
-
-        private static List<object> List(object v)
-        {
-            return v as List<object> ?? new List<object>();
         }
     }
 }
