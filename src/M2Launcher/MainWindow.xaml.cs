@@ -21,7 +21,7 @@ using M2Launcher.Core;
 namespace M2Launcher
 {
     /// <summary>Launcher de M2Client.</summary>
-    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : Window
     {
         private readonly LaunchOptions opts;
         private LauncherConfig cfg;
